@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO.Ports;
 using System.Threading.Tasks;
 using Zalretec.Bootloader.Model;
-using Syroot.Windows.IO;
 using System.Threading;
 using STM32BootCommandEnum = Zalretec.Bootloader.Model.STM32Cmds;
 
@@ -389,7 +388,7 @@ namespace Zalretec.Bootloader.Logic.STM32
             // OBS! Extended erase 2.3.8, PM0214, PM0215, and extended memory erase 5.3.7, UM1634
             tx[1] = this.ComputeXORChecksum(tx, 0, 1);
             tx[2] = (byte)mode;
-            tx[3] = (byte)~this.ComputeXORChecksum(tx, 2, 2);
+            tx[3] = this.ComputeXORChecksum(tx, 2, 1);
 
             try
             {

@@ -1,6 +1,5 @@
 using Zalretec.Bootloader.Model;
 using Zalretec.Windows.ProgressWindowProject;
-using Syroot.Windows.IO;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

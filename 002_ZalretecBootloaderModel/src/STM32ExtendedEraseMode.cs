@@ -9,6 +9,8 @@ namespace Zalretec.Bootloader.Model
 
         BANK1 = 0xFFFE,
 
-        BANK2 = 0xFFFD
+        BANK2 = 0xFFFD,
+
+        ALL = GLOBAL
     }
 }
