@@ -51,28 +51,27 @@ namespace Zalretec.Bootloader.Tests
         [Fact]
         public void EepromReadBackMustMatchAndCarryItsChecksum()
         {
-            var jobs = new Jobs();
-            string file = jobs.Write(".kfw", Jobs.Info(null, Jobs.Eeprom()));
+            using (var jobs = new Jobs())
+            {
+                string file = jobs.Write(".kfw", Jobs.Info(null, Jobs.Eeprom()));
 
-            using (var device = new Stm32DeviceStandIn(firmwareRunning: true) { CorruptReadBack = true })
-                Assert.Equal(ErrorCode.CheckFailed, Jobs.Run(device, file));
+                using (var device = new Stm32DeviceStandIn(firmwareRunning: true) { CorruptReadBack = true })
+                    Assert.Equal(ErrorCode.CheckFailed, Jobs.Run(device, file));
 
-            using (var device = new Stm32DeviceStandIn(firmwareRunning: true) { BadReadBackChecksum = true })
-                Assert.Equal(ErrorCode.ComError, Jobs.Run(device, file));
-
-            jobs.Dispose();
+                using (var device = new Stm32DeviceStandIn(firmwareRunning: true) { BadReadBackChecksum = true })
+                    Assert.Equal(ErrorCode.ComError, Jobs.Run(device, file));
+            }
         }
 
         [Fact]
         public void DeviceThatNeverAnswersIsAnUnreachablePort()
         {
-            var jobs = new Jobs();
+            using (var jobs = new Jobs())
             using (var device = new Stm32DeviceStandIn() { PoweredOff = true })
             {
                 Assert.Equal(ErrorCode.UnreachablePort, Jobs.Run(device, jobs.Write(".kfw", Jobs.Info(Jobs.Firmware(0x0800_0000, new byte[] { 1 })))));
                 Assert.Equal(string.Empty, Core.ErrorMessage);
             }
-            jobs.Dispose();
         }
     }
 }
