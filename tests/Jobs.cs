@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -179,24 +180,21 @@ namespace Zalretec.Bootloader.Tests
         public void FilesAndErrorLog()
         {
             string folder = Directory.GetCurrentDirectory();
-            var progress = new LastReport();
+            string hexPath = Path.Combine(this._Folder, "corrupted.hex");
+            File.WriteAllLines(hexPath, new[] { Record(0, 0, new byte[] { 1, 2 }).Replace("0102", "0103") });
             Directory.SetCurrentDirectory(this._Folder);
             try
             {
-                Core.LogErrors = true;
-                Core.Program(Path.Combine(this._Folder, "missing.kfw"), progress);
-                Assert.Equal(ErrorCode.FileNotFound, Core.ReturnCode);
+                Assert.Equal(ErrorCode.FileNotFound, Run(null, Path.Combine(this._Folder, "missing.kfw"), logErrors: true));
                 Assert.Contains("FileNotFound", File.ReadAllText("Error.log"));
-                Assert.Equal(progress.Last.TotalProgress, progress.Last.CurrentProgress);
+
+                Assert.Equal(ErrorCode.CorruptedFile, Run(null, hexPath, ignoreHardware: true, logErrors: true));
+                Assert.Contains("Invalid record :", File.ReadAllText("Error.log"));
             }
             finally
             {
                 Directory.SetCurrentDirectory(folder);
             }
-
-            string hexPath = Path.Combine(this._Folder, "corrupted.hex");
-            File.WriteAllLines(hexPath, new[] { Record(0, 0, new byte[] { 1, 2 }).Replace("0102", "0103") });
-            Assert.Equal(ErrorCode.CorruptedFile, Run(null, hexPath, ignoreHardware: true));
 
             using (var device = new Stm32DeviceStandIn(firmwareRunning: true))
             {
@@ -210,11 +208,11 @@ namespace Zalretec.Bootloader.Tests
             }
         }
 
-        private class LastReport : IProgress<ProgressReport>
+        private class Reports : IProgress<ProgressReport>
         {
-            public ProgressReport Last;
+            public readonly List<ProgressReport> All = new List<ProgressReport>();
 
-            public void Report(ProgressReport value) => this.Last = value;
+            public void Report(ProgressReport value) => this.All.Add(value);
         }
 
         internal static ErrorCode Run(Stm32DeviceStandIn device, string filePath, bool ignoreHardware = false, bool suppressReset = false, bool createXml = false, bool logErrors = false)
@@ -225,7 +223,11 @@ namespace Zalretec.Bootloader.Tests
             Core.SuppressReset = suppressReset;
             Core.CreateXML = createXml;
             Core.LogErrors = logErrors;
-            Core.Program(filePath, null);
+            var progress = new Reports();
+            Core.Program(filePath, progress);
+
+            // KMBootTool's window closes at the first report that reaches TotalProgress.
+            Assert.Equal(progress.All.Count - 1, progress.All.FindIndex(report => report.CurrentProgress >= report.TotalProgress));
             return Core.ReturnCode;
         }
 

@@ -35,7 +35,15 @@ namespace Zalretec.Bootloader.Logic
             this.ComPort = comPort;
             this.Baudrate = baudRate;
             this._Port = new SerialPort(comPort, baudRate, Parity.None, 8);
-            this._FirmwareDictionary = info.HexFile?.ToDictionary() ?? new Dictionary<uint, byte[]>();
+            try
+            {
+                this._FirmwareDictionary = info.HexFile?.ToDictionary() ?? new Dictionary<uint, byte[]>();
+            }
+            catch (BootException ex)
+            {
+                Core.WriteErrorToFile(ex.Message, ex.ErrorCode);
+                throw;
+            }
         }
 
         public string ComPort { get; set; }

@@ -570,15 +570,15 @@ namespace Zalretec.Bootloader.Logic.STM32
             // writing covers 88..93 and verifying 93..98.
             deltaProgress = (int)((_MAX_PROGRESS - 2 - currentProgress) / 2);
             var t5 = System.Threading.Tasks.Task.Run(() => this.WriteEepromParam(progress, currentProgress, deltaProgress));
-            currentProgress += deltaProgress;
 
             t5.Wait();
+            currentProgress += deltaProgress;
 
             progress?.Report(new ProgressReport() { CurrentProgress = currentProgress, TotalProgress = _MAX_PROGRESS, ProgressMessage = "Check eeprom..." });
             var t6 = System.Threading.Tasks.Task.Run(() => this.VerifyEepromParam(progress, currentProgress, deltaProgress));
-            deltaProgress = _MAX_PROGRESS - 2;
 
             t6.Wait();
+            deltaProgress = _MAX_PROGRESS - 2;
 
             // Restart only after EEPROM records were written, and only when resets are not
             // suppressed.
