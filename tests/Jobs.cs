@@ -112,11 +112,18 @@ namespace Zalretec.Bootloader.Tests
         {
             using (var device = new Stm32DeviceStandIn(firmwareRunning: true))
             {
-                Assert.Equal(ErrorCode.OK, Run(device, this.Write(".kfw", Info(null, Rec(0x10, DataTypesEeprom.UI_16, "513")))));
+                Assert.Equal(ErrorCode.OK, Run(device, this.Write(".kfw", Info(null, Rec(0x10, DataTypesEeprom.UI_16, "513"), Rec(0x12, DataTypesEeprom.SI_8, "-2")))));
 
-                Assert.Equal(new byte[] { 0x01, 0x02 }, device.Eeprom.Skip(0x10).Take(2));
+                Assert.Equal(new byte[] { 0x01, 0x02, 0xFE }, device.Eeprom.Skip(0x10).Take(3));
                 Assert.Empty(device.Flash);
                 Assert.All(device.Commands, command => Assert.Contains(command, new[] { "RI", "We", "RE", "CR" }));
+            }
+
+            // A negative value in an unsigned record is refused, not wrapped.
+            using (var device = new Stm32DeviceStandIn(firmwareRunning: true))
+            {
+                Assert.NotEqual(ErrorCode.OK, Run(device, this.Write(".kfw", Info(null, Rec(0x10, DataTypesEeprom.UI_8, "-1")))));
+                Assert.DoesNotContain("We", device.Commands);
             }
         }
 

@@ -22,6 +22,7 @@ namespace Zalretec.Bootloader.Tests
 
             Assert.Equal((26L, "26"), (decimalValue.Value.Value, decimalValue.ValueString));
             Assert.Equal((26L, "0x1A"), (hexValue.Value.Value, hexValue.ValueString));
+            Assert.Equal(26L, Jobs.Rec(0, DataTypesEeprom.UI_16, "0X1A").Value);
             Assert.Equal((null, "0x1a"), (text.Value, text.ValueString));
             Assert.Equal("", new DataRec() { DataType = DataTypesEeprom.UI_8 }.ValueString);
         }

@@ -855,7 +855,7 @@ namespace Zalretec.Bootloader.Logic.STM32
         /// </summary>
         private void Open()
         {
-            if (!(bool)this._Port?.IsOpen)
+            if (!(this._Port?.IsOpen ?? false))
             {
                 this._Port = new SerialPort(this.ComPort, this.Baudrate, Parity.None, 8);
                 this._Port.Open();

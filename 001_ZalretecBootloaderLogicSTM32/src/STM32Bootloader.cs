@@ -173,13 +173,13 @@ namespace Zalretec.Bootloader.Logic.STM32
                 DataRec param = this._BootloaderInfo.EEprom.DataRecList[i];
 
                 // some additional protection against negative values and wraparound
-                if ((param.DataType == DataTypesEeprom.INT8 || param.DataType == DataTypesEeprom.INT16 ||
-                     param.DataType == DataTypesEeprom.INT32 || param.DataType == DataTypesEeprom.INT16_SWAPPED || 
-                     param.DataType == DataTypesEeprom.INT32_SWAPPED) 
+                if ((param.DataType == DataTypesEeprom.UINT8 || param.DataType == DataTypesEeprom.UINT16 ||
+                     param.DataType == DataTypesEeprom.UINT32 || param.DataType == DataTypesEeprom.UINT16_SWAPPED || 
+                     param.DataType == DataTypesEeprom.UINT32_SWAPPED) 
                     && param.Value < 0)
                 {
                     Core.WriteErrorToFile("Invalid eeprom data (sign mismatch)!", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.ENCRYPTION, "Invalid eeprom data (sign mismatch)!");
+                    throw new BootException(ErrorCode.VALUE_EEPROM, "Invalid eeprom data (sign mismatch)!");
                 }
 
                 progress?.Report(new ProgressReport() { CurrentProgress = incrementerPercentage, TotalProgress = _MAX_PROGRESS });

@@ -58,7 +58,7 @@ namespace Zalretec.Bootloader.Model
                     else
                     {
                         _IsHex = true;
-                        Value = Int64.Parse(value.Split('x')[1], System.Globalization.NumberStyles.HexNumber);
+                        Value = Int64.Parse(value.Split('x', 'X')[1], System.Globalization.NumberStyles.HexNumber);
                     }
                 }
             }

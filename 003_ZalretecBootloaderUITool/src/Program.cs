@@ -52,36 +52,36 @@ namespace Zalretec.Bootloader.UI.Tool
 
             foreach (string arg in args)
             {
-                // Flags must match exactly and are case-sensitive. "--help" exits at once, even
-                // after other flags have been applied.
+                // Flags take the dash form or the help text's slash form, must match exactly and are
+                // case-sensitive. "--help" exits at once, even after other flags have been applied.
                 if (arg == "--help")
                 {
                     PrintHelp();
                     return 0;
                 }
-                else if (arg == "--hide")
+                else if (arg == "--hide" || arg == "/hide")
                 {
                     ShowWindow(GetConsoleWindow(), (int)WindowVisibility.Hide);
                 }
-                else if (arg == "-iHW")
+                else if (arg == "-iHW" || arg == "/iHW")
                 {
                     Core.IgnoreHardware = true;
                 }
-                else if (arg == "-noRST")
+                else if (arg == "-noRST" || arg == "/noRST")
                 {
                     Core.SuppressReset = true;
                 }
-                else if (arg == "-cXML")
+                else if (arg == "-cXML" || arg == "/cXML")
                 {
                     Core.CreateXML = true;
                 }
-                else if (arg == "-lERR")
+                else if (arg == "-lERR" || arg == "/lERR")
                 {
                     Core.LogErrors = true;
                 }
-                else if (arg.ToUpper().StartsWith("COM"))
+                else if (arg.ToUpper().TrimStart('/').StartsWith("COM"))
                 {
-                    Core.ComPort = arg.ToUpper();
+                    Core.ComPort = arg.ToUpper().TrimStart('/');
                 }
                 else if (File.Exists(arg))
                 {
