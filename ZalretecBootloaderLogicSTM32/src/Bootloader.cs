@@ -82,8 +82,8 @@ namespace Zalretec.Bootloader.Logic
         {
             if (frame.Sum(b => b) % 256 != 0)
             {
-                Core.WriteErrorToFile("Invalid checksum", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Invalid checksum.");
+                Core.WriteErrorToFile("Invalid checksum", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Invalid checksum.");
             }
         }
 
@@ -102,8 +102,8 @@ namespace Zalretec.Bootloader.Logic
                 !int.TryParse(fields[2], NumberStyles.None, CultureInfo.InvariantCulture, out this._HardwareID) ||
                 !int.TryParse(fields[3], NumberStyles.None, CultureInfo.InvariantCulture, out this._HardwareIndex))
             {
-                Core.WriteErrorToFile("Invalid hardware designation", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Invalid hardware designation.");
+                Core.WriteErrorToFile("Invalid hardware designation", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Invalid hardware designation.");
             }
 
             this.ProcessorID = processorID;

@@ -103,8 +103,8 @@ namespace Zalretec.Bootloader.Logic
             }
             catch (InvalidOperationException ex)
             {
-                WriteErrorToFile("Corrupted file: " + filePath, ErrorCode.ENCRYPTION);
-                throw new BootException(ErrorCode.ENCRYPTION, ex);
+                WriteErrorToFile("Corrupted file: " + filePath, ErrorCode.CorruptedFile);
+                throw new BootException(ErrorCode.CorruptedFile, ex);
             }
         }
     }

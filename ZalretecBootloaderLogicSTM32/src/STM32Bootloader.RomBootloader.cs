@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.Threading.Tasks;
 using Zalretec.Bootloader.Model;
 using System.Threading;
-using STM32BootCommandEnum = Zalretec.Bootloader.Model.STM32Cmds;
 
 namespace Zalretec.Bootloader.Logic.STM32
 {
@@ -15,7 +14,7 @@ namespace Zalretec.Bootloader.Logic.STM32
         /// Filled by Get(). Every command-support check reads it, so Initialize() must have run
         /// first.
         /// </summary>
-        private List<STM32BootCommandEnum> _Commands;
+        private List<STM32Cmds> _Commands;
 
         private async System.Threading.Tasks.Task Init()
         {
@@ -69,8 +68,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (ack[0] != 0x79)
                 {
-                    Core.WriteErrorToFile($"(ProcID {ProcessorID}) Init() rejected. Response: 0x" + ack[0].ToString("X2"), ErrorCode.PORT);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Init() rejected. Response: 0x" + ack[0].ToString("X2"));
+                    Core.WriteErrorToFile($"(ProcID {ProcessorID}) Init() rejected. Response: 0x" + ack[0].ToString("X2"), ErrorCode.UnreachablePort);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Init() rejected. Response: 0x" + ack[0].ToString("X2"));
                 }
             }
             catch (Exception)
@@ -94,8 +93,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: Get() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Get() rejected.");
+                    Core.WriteErrorToFile("Command rejected: Get() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Get() rejected.");
                 }
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
@@ -104,8 +103,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // N + 2 must be 13: the version byte, 11 command codes and the trailing ACK.
                 if (length != 13)
                 {
-                    Core.WriteErrorToFile("Invalid length in Get()", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "Invalid length in Get().");
+                    Core.WriteErrorToFile("Invalid length in Get()", ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "Invalid length in Get().");
                 }
 
                 rx = new byte[length];
@@ -118,7 +117,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
             // The version byte splits by nibble. 0x31 becomes "3.1".
             this.Version = (rx[0] >> 4).ToString() + "." + (rx[0] & 0x0F).ToString();
-            this._Commands = new List<STM32BootCommandEnum>();
+            this._Commands = new List<STM32Cmds>();
 
             // Only bytes 1..length-2 are commands, which skips the version and the trailing ACK.
             for (int i = 0x01; i < length - 1; i++)
@@ -140,8 +139,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: GetID() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): GetID() rejected.");
+                    Core.WriteErrorToFile("Command rejected: GetID() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): GetID() rejected.");
                 }
 
                 // A second 0x79 right after the command ACK is tolerated and skipped before
@@ -154,8 +153,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // N = 1 gives length 3: two ID bytes plus the trailing ACK.
                 if (length != 3)
                 {
-                    Core.WriteErrorToFile("Invalid length in GetID()", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "Invalid length in GetID().");
+                    Core.WriteErrorToFile("Invalid length in GetID()", ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "Invalid length in GetID().");
                 }
 
                 rx = new byte[length];
@@ -197,8 +196,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: Read() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Read() rejected.");
+                    Core.WriteErrorToFile("Command rejected: Read() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Read() rejected.");
                 }
 
                 // 2.3.4, C. said tool sends address plus checksum (RM, PM) / 5.3.4/5 second & third step (UM)
@@ -207,8 +206,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Address rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Address rejected.");
+                    Core.WriteErrorToFile("Address rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Address rejected.");
                 }
 
                 // 2.3.4, E. said tool sends number of bytes to be received (minus one) plus checksum (RM, PM) / 5.3.5 (UM)
@@ -218,8 +217,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Size rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Size rejected.");
+                    Core.WriteErrorToFile("Size rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Size rejected.");
                 }
 
                 // memory device sends the N+1 data bytes (RM, PM)
@@ -234,10 +233,10 @@ namespace Zalretec.Bootloader.Logic.STM32
         private async System.Threading.Tasks.Task Go(uint address)
         {
             // The Go command is refused up front if the device's command list lacks it.
-            if (!this._Commands.Contains(STM32BootCommandEnum.Go))
+            if (!this._Commands.Contains(STM32Cmds.GO))
             {
-                Core.WriteErrorToFile("Command Go() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command Go() not supported.");
+                Core.WriteErrorToFile("Command Go() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command Go() not supported.");
             }
 
             byte[] tx = new byte[] { 0x21, 0, 0, 0, 0, 0, 0 };
@@ -258,8 +257,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: Go() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Go() rejected.");
+                    Core.WriteErrorToFile("Command rejected: Go() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Go() rejected.");
                 }
 
                 this.SerialWrite(tx, 2, 5);
@@ -267,8 +266,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Address rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Address rejected.");
+                    Core.WriteErrorToFile("Address rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Address rejected.");
                 }
             }
             catch (Exception)
@@ -302,8 +301,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: Write() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Write() rejected.");
+                    Core.WriteErrorToFile("Command rejected: Write() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Write() rejected.");
                 }
 
                 // 2.3.6, C. said tool sends address plus checksum (RM, PM) / 5.3.5/6 second & third step (UM)
@@ -311,8 +310,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Address rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Address rejected.");
+                    Core.WriteErrorToFile("Address rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Address rejected.");
                 }
 
                 // said tool sends number of bytes to be written (minus one), the N+1 data bytes plus the corresponding checksum
@@ -327,8 +326,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Data rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Data rejected.");
+                    Core.WriteErrorToFile("Data rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Data rejected.");
                 }
             }
             catch (Exception)
@@ -359,8 +358,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: Erase() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Erase() rejected.");
+                    Core.WriteErrorToFile("Command rejected: Erase() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Erase() rejected.");
                 }
 
                 // 2.3.7, C. said tool sends the chosen sector or bank numbers (RM, PM) / 5.3.6/ 7 (UM) second step
@@ -369,8 +368,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Page rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Page rejected.");
+                    Core.WriteErrorToFile("Page rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Page rejected.");
                 }
             }
             catch (Exception)
@@ -398,8 +397,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: EraseSpecial() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): EraseSpecial() rejected.");
+                    Core.WriteErrorToFile("Command rejected: EraseSpecial() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): EraseSpecial() rejected.");
                 }
 
                 // 2.3.7, C. said tool sends the chosen sector or bank numbers (RM, PM) / 5.3.6/ 7 (UM) second step
@@ -408,8 +407,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Special code rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Special code rejected.");
+                    Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Special code rejected.");
                 }
             }
             catch (Exception)
@@ -443,8 +442,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: ExtendedErase() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): ExtendedErase() rejected.");
+                    Core.WriteErrorToFile("Command rejected: ExtendedErase() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedErase() rejected.");
                 }
 
                 // 2.3.7, C. said tool sends the chosen sector or bank numbers (RM, PM) / 5.3.6/ 7 (UM) second step
@@ -454,8 +453,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Page rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Page rejected.");
+                    Core.WriteErrorToFile("Page rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Page rejected.");
                 }
             }
             catch (Exception)
@@ -486,8 +485,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: ExtendedEraseSpecial() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): ExtendedEraseSpecial() rejected.");
+                    Core.WriteErrorToFile("Command rejected: ExtendedEraseSpecial() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedEraseSpecial() rejected.");
                 }
 
                 // 2.3.7, C. said tool sends the chosen sector or bank numbers (RM, PM) / 5.3.6/ 7 (UM) second step
@@ -497,8 +496,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Special code rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Special code rejected.");
+                    Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Special code rejected.");
                 }
             }
             catch (Exception)
@@ -539,8 +538,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: ExtendedMassErase_L010C6() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): ExtendedMassErase_L010C6() rejected.");
+                    Core.WriteErrorToFile("Command rejected: ExtendedMassErase_L010C6() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedMassErase_L010C6() rejected.");
                 }
 
                 this.SerialWrite(tx1, 0, tx1.Length);
@@ -550,8 +549,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, 5000);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Special code rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Special code rejected.");
+                    Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Special code rejected.");
                 }
             }
             catch (Exception ex)
@@ -589,8 +588,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: ExtendedMassErase_L051C8() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): ExtendedMassErase_L051C8() rejected.");
+                    Core.WriteErrorToFile("Command rejected: ExtendedMassErase_L051C8() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedMassErase_L051C8() rejected.");
                 }
 
                 this.SerialWrite(tx1, 0, tx1.Length);
@@ -598,8 +597,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 await this.SerialRead(tmp, 0, 1, 5000);
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Special code rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Special code rejected.");
+                    Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Special code rejected.");
                 }
             }
             catch (Exception ex)
@@ -623,16 +622,16 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: WriteUnprotect() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): WriteUnprotect() rejected.");
+                    Core.WriteErrorToFile("Command rejected: WriteUnprotect() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): WriteUnprotect() rejected.");
                 }
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Write unprotect rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Write unprotect rejected.");
+                    Core.WriteErrorToFile("Write unprotect rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Write unprotect rejected.");
                 }
             }
             catch (Exception)
@@ -656,8 +655,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: ReadUnprotect() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): ReadUnprotect() rejected.");
+                    Core.WriteErrorToFile("Command rejected: ReadUnprotect() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ReadUnprotect() rejected.");
                 }
 
                 // Read-out unprotect erases flash before it answers, so the second ACK gets 10 s.
@@ -665,8 +664,8 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Write unprotect rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Write unprotect rejected.");
+                    Core.WriteErrorToFile("Write unprotect rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Write unprotect rejected.");
                 }
             }
             catch (Exception)
@@ -681,16 +680,16 @@ namespace Zalretec.Bootloader.Logic.STM32
         /// </summary>
         private async System.Threading.Tasks.Task Unprotect()
         {
-            if (!this._Commands.Contains(STM32BootCommandEnum.WriteUnprotect))
+            if (!this._Commands.Contains(STM32Cmds.WR_UNPROTECT))
             {
-                Core.WriteErrorToFile("Command WriteUnprotect() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command WriteUnprotect() not supported.");
+                Core.WriteErrorToFile("Command WriteUnprotect() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command WriteUnprotect() not supported.");
             }
 
-            if (!this._Commands.Contains(STM32BootCommandEnum.ReadUnprotect))
+            if (!this._Commands.Contains(STM32Cmds.RD_UNPROTECT))
             {
-                Core.WriteErrorToFile("Command ReadUnprotect() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command ReadUnprotect() not supported.");
+                Core.WriteErrorToFile("Command ReadUnprotect() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command ReadUnprotect() not supported.");
             }
 
             // The device resets after each unprotect command, so boot mode is re-entered with Init
@@ -708,10 +707,10 @@ namespace Zalretec.Bootloader.Logic.STM32
         {
             int totalBytesRead = 0;
 
-            if (!(this._Commands.Contains(STM32BootCommandEnum.ReadMemory)))
+            if (!(this._Commands.Contains(STM32Cmds.READ)))
             {
-                Core.WriteErrorToFile("Command ReadMemory() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command ReadMemory() not supported.");
+                Core.WriteErrorToFile("Command ReadMemory() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command ReadMemory() not supported.");
             }
 
             while (size > 0 && !ct.IsCancellationRequested)
@@ -737,10 +736,10 @@ namespace Zalretec.Bootloader.Logic.STM32
             int totalBytesWritten = 0;
             int totalBytesToWrite = size;
 
-            if (!this._Commands.Contains(STM32BootCommandEnum.WriteMemory))
+            if (!this._Commands.Contains(STM32Cmds.WRITE))
             {
-                Core.WriteErrorToFile("Command WriteMemory() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command WriteMemory() not supported.");
+                Core.WriteErrorToFile("Command WriteMemory() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command WriteMemory() not supported.");
             }
 
             while (size > 0 && !ct.IsCancellationRequested)
@@ -765,14 +764,14 @@ namespace Zalretec.Bootloader.Logic.STM32
         private async System.Threading.Tasks.Task ErasePage(uint pageNumber)
         {
             // The standard Erase command is preferred when the device lists both.
-            if (this._Commands.Contains(STM32BootCommandEnum.Erase))
+            if (this._Commands.Contains(STM32Cmds.ERASE))
                 await this.Erase(pageNumber);
-            else if (this._Commands.Contains(STM32BootCommandEnum.ExtendedErase))
+            else if (this._Commands.Contains(STM32Cmds.EXT_ERASE))
                 await this.ExtendedErase(pageNumber);
             else
             {
-                Core.WriteErrorToFile("Command ErasePage() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command ErasePage() not supported.");
+                Core.WriteErrorToFile("Command ErasePage() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command ErasePage() not supported.");
             }
         }
 
@@ -787,10 +786,10 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task Protect()
         {
-            if (!this._Commands.Contains(STM32BootCommandEnum.Protect))
+            if (!this._Commands.Contains(STM32Cmds.RD_PROTECT))
             {
-                Core.WriteErrorToFile("Command Protect() not supported", ErrorCode.COMMUNICATION);
-                throw new BootException(ErrorCode.COMMUNICATION, "Command Protect() not supported.");
+                Core.WriteErrorToFile("Command Protect() not supported", ErrorCode.ComError);
+                throw new BootException(ErrorCode.ComError, "Command Protect() not supported.");
             }
 
             // The Protect command gets two ACKs: one for the command and one when protection has
@@ -806,16 +805,16 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Command rejected: Protect() rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Command Rejected (NACK): Protect() rejected.");
+                    Core.WriteErrorToFile("Command rejected: Protect() rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Protect() rejected.");
                 }
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
                 if (tmp[0] != 0x79)
                 {
-                    Core.WriteErrorToFile("Process rejected", ErrorCode.COMMUNICATION);
-                    throw new BootException(ErrorCode.COMMUNICATION, "Process Rejected");
+                    Core.WriteErrorToFile("Process rejected", ErrorCode.ComError);
+                    throw new BootException(ErrorCode.ComError, "Process Rejected");
                 }
             }
             catch (Exception)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
-using STM32BootCommandEnum = Zalretec.Bootloader.Model.STM32Cmds;
 
 namespace Zalretec.Bootloader.Logic.STM32
 {
@@ -109,14 +108,14 @@ namespace Zalretec.Bootloader.Logic.STM32
                     // records, a string chunk is not retried.
                     if (rx[3] != 0x06)
                     {
-                        Core.WriteErrorToFile("Missing ACK!", ErrorCode.VALUE_EEPROM);
-                        throw new BootException(ErrorCode.VALUE_EEPROM, "Missing ACK!");
+                        Core.WriteErrorToFile("Missing ACK!", ErrorCode.CommandRejected);
+                        throw new BootException(ErrorCode.CommandRejected, "Missing ACK!");
                     }
                 }
                 catch (Exception ex) when (ex.InnerException.Message == "Timeout")
                 {
-                    Core.WriteErrorToFile("Timeout during communication!", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "Timeout during communication!", ex.InnerException);
+                    Core.WriteErrorToFile("Timeout during communication!", ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "Timeout during communication!", ex.InnerException);
                 }
                 catch (Exception)
                 {
@@ -144,14 +143,14 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 if (rx[3] != 0x06)
                 {
-                    Core.WriteErrorToFile("Missing ACK!", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "Missing ACK!");
+                    Core.WriteErrorToFile("Missing ACK!", ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "Missing ACK!");
                 }
             }
             catch (Exception ex) when (ex.InnerException.Message == "Timeout")
             {
-                Core.WriteErrorToFile("Timeout during communication!", ErrorCode.VALUE_EEPROM);
-                throw new BootException(ErrorCode.VALUE_EEPROM, "Timeout during communication!", ex.InnerException);
+                Core.WriteErrorToFile("Timeout during communication!", ErrorCode.CommandRejected);
+                throw new BootException(ErrorCode.CommandRejected, "Timeout during communication!", ex.InnerException);
             }
             catch (Exception)
             {
@@ -173,13 +172,13 @@ namespace Zalretec.Bootloader.Logic.STM32
                 DataRec param = this._BootloaderInfo.EEprom.DataRecList[i];
 
                 // some additional protection against negative values and wraparound
-                if ((param.DataType == DataTypesEeprom.UINT8 || param.DataType == DataTypesEeprom.UINT16 ||
-                     param.DataType == DataTypesEeprom.UINT32 || param.DataType == DataTypesEeprom.UINT16_SWAPPED || 
-                     param.DataType == DataTypesEeprom.UINT32_SWAPPED) 
+                if ((param.DataType == DataTypesEeprom.UI_8 || param.DataType == DataTypesEeprom.UI_16 ||
+                     param.DataType == DataTypesEeprom.UI_32 || param.DataType == DataTypesEeprom.UI_16e || 
+                     param.DataType == DataTypesEeprom.UI_32e) 
                     && param.Value < 0)
                 {
-                    Core.WriteErrorToFile("Invalid eeprom data (sign mismatch)!", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "Invalid eeprom data (sign mismatch)!");
+                    Core.WriteErrorToFile("Invalid eeprom data (sign mismatch)!", ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "Invalid eeprom data (sign mismatch)!");
                 }
 
                 progress?.Report(new ProgressReport() { CurrentProgress = incrementerPercentage, TotalProgress = _MAX_PROGRESS });
@@ -187,30 +186,30 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // Only the low byte of the address is sent.
                 tx[3] = (byte)(param.Address);
 
-                if (param.DataType == DataTypesEeprom.UINT8 ||
-                    param.DataType == DataTypesEeprom.INT8)
+                if (param.DataType == DataTypesEeprom.UI_8 ||
+                    param.DataType == DataTypesEeprom.SI_8)
                 {
                     tx[4] = 1;
                     tx[5] = (byte)(param.Value & 0xFF);
                 }
-                else if (param.DataType == DataTypesEeprom.UINT16  ||
-                         param.DataType == DataTypesEeprom.INT16)
+                else if (param.DataType == DataTypesEeprom.UI_16  ||
+                         param.DataType == DataTypesEeprom.SI_16)
                 {
                     tx[4] = 2;
-                    // Plain types are sent least-significant byte first. UINT16 0x1234 goes out as
-                    // 0x34 0x12, and the _SWAPPED variants as 0x12 0x34.
+                    // Plain types are sent least-significant byte first. UI_16 0x1234 goes out as
+                    // 0x34 0x12, and the swapped 'e' variants as 0x12 0x34.
                     tx[5] = (byte)(param.Value & 0xFF);
                     tx[6] = (byte)((param.Value >> 8) & 0xFF);
                 }
-                else if(param.DataType == DataTypesEeprom.UINT16_SWAPPED ||
-                        param.DataType == DataTypesEeprom.INT16_SWAPPED)
+                else if(param.DataType == DataTypesEeprom.UI_16e ||
+                        param.DataType == DataTypesEeprom.SI_16e)
                 {
                     tx[4] = 2;
                     tx[5] = (byte)((param.Value >> 8) & 0xFF);
                     tx[6] = (byte)(param.Value & 0xFF );
                 }
-                else if(param.DataType == DataTypesEeprom.UINT32 ||
-                        param.DataType == DataTypesEeprom.INT32)
+                else if(param.DataType == DataTypesEeprom.UI_32 ||
+                        param.DataType == DataTypesEeprom.SI_32)
                 {
                     tx[4] = 4;
                     tx[5] = (byte)(param.Value & 0xFF);
@@ -218,8 +217,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                     tx[7] = (byte)((param.Value >> 16) & 0xFF);
                     tx[8] = (byte)((param.Value >> 24) & 0xFF);
                 }
-                else if (param.DataType == DataTypesEeprom.UINT32_SWAPPED ||
-                         param.DataType == DataTypesEeprom.INT32_SWAPPED)
+                else if (param.DataType == DataTypesEeprom.UI_32e ||
+                         param.DataType == DataTypesEeprom.SI_32e)
                 {
                     tx[4] = 4;
                     tx[5] = (byte)((param.Value >> 24) & 0xFF);
@@ -227,7 +226,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                     tx[7] = (byte)((param.Value >> 8) & 0xFF);
                     tx[8] = (byte)(param.Value & 0xFF);
                 }
-                else if (param.DataType == DataTypesEeprom.STRING)
+                else if (param.DataType == DataTypesEeprom.STR_X)
                 {
                     this.WriteEepromString(i);
                     // The step is truncated to int. Range 10 over 4 records gives 2 per record,
@@ -260,14 +259,14 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // 0x15 is reported as NACK. Any other non-ACK byte is reported with its value.
                 if (rx[3] == 0x15)
                 {
-                    Core.WriteErrorToFile("NACK during EEPROM programming", ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "NACK during EEPROM programming.");
+                    Core.WriteErrorToFile("NACK during EEPROM programming", ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "NACK during EEPROM programming.");
                 }
 
                 if (rx[3] != 0x06)
                 {
-                    Core.WriteErrorToFile("Unknown communication error during EEPROM programming. ReturnCode from Device: 0x" + rx[3].ToString("X2"), ErrorCode.VALUE_EEPROM);
-                    throw new BootException(ErrorCode.VALUE_EEPROM, "Unknown communication error during EEPROM programming. ReturnCode from Device: 0x" + rx[3].ToString("X2"));
+                    Core.WriteErrorToFile("Unknown communication error during EEPROM programming. ReturnCode from Device: 0x" + rx[3].ToString("X2"), ErrorCode.CommandRejected);
+                    throw new BootException(ErrorCode.CommandRejected, "Unknown communication error during EEPROM programming. ReturnCode from Device: 0x" + rx[3].ToString("X2"));
                 }
 
                 incrementerPercentage += (int)progressPerPoint;
@@ -295,26 +294,26 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                     tx[3] = (byte)(param.Address);
 
-                    if (param.DataType == DataTypesEeprom.UINT8 ||
-                        param.DataType == DataTypesEeprom.INT8)
+                    if (param.DataType == DataTypesEeprom.UI_8 ||
+                        param.DataType == DataTypesEeprom.SI_8)
                     {
                         tx[4] = 1;
                     }
-                    else if (param.DataType == DataTypesEeprom.UINT16 ||
-                             param.DataType == DataTypesEeprom.INT16 ||
-                             param.DataType == DataTypesEeprom.UINT16_SWAPPED ||
-                             param.DataType == DataTypesEeprom.INT16_SWAPPED)
+                    else if (param.DataType == DataTypesEeprom.UI_16 ||
+                             param.DataType == DataTypesEeprom.SI_16 ||
+                             param.DataType == DataTypesEeprom.UI_16e ||
+                             param.DataType == DataTypesEeprom.SI_16e)
                     {
                         tx[4] = 2;
                     }
-                    else if (param.DataType == DataTypesEeprom.UINT32 ||
-                             param.DataType == DataTypesEeprom.INT32  ||
-                             param.DataType == DataTypesEeprom.UINT32_SWAPPED ||
-                             param.DataType == DataTypesEeprom.INT32_SWAPPED)
+                    else if (param.DataType == DataTypesEeprom.UI_32 ||
+                             param.DataType == DataTypesEeprom.SI_32  ||
+                             param.DataType == DataTypesEeprom.UI_32e ||
+                             param.DataType == DataTypesEeprom.SI_32e)
                     {
                         tx[4] = 4;
                     }
-                    else if (param.DataType == DataTypesEeprom.STRING)
+                    else if (param.DataType == DataTypesEeprom.STR_X)
                     {
                         tx[4] = (byte)(param.ValueString.Length);
                     }
@@ -332,33 +331,33 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                     for (int o = 0; o < tx[4]; o++)
                     {
-                        if (param.DataType == DataTypesEeprom.STRING)
+                        if (param.DataType == DataTypesEeprom.STR_X)
                         {
                             if (param.ValueString[o] != rx[o + 3])
                             {
-                                Core.WriteErrorToFile(string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address), ErrorCode.EEPROM);
-                                throw new BootException(ErrorCode.EEPROM, string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address));
+                                Core.WriteErrorToFile(string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address), ErrorCode.CheckFailed);
+                                throw new BootException(ErrorCode.CheckFailed, string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address));
                             }
                         }
-                        else if (param.DataType == DataTypesEeprom.UINT16_SWAPPED ||
-                                 param.DataType == DataTypesEeprom.INT16_SWAPPED  ||
-                                 param.DataType == DataTypesEeprom.UINT32_SWAPPED ||
-                                 param.DataType == DataTypesEeprom.INT32_SWAPPED)
+                        else if (param.DataType == DataTypesEeprom.UI_16e ||
+                                 param.DataType == DataTypesEeprom.SI_16e  ||
+                                 param.DataType == DataTypesEeprom.UI_32e ||
+                                 param.DataType == DataTypesEeprom.SI_32e)
                         {
-                            // For _SWAPPED types, rx[3] holds the most significant byte. A 2-byte
+                            // For the swapped 'e' types, rx[3] holds the most significant byte. A 2-byte
                             // 0x1234 must read back as rx[3] = 0x12, rx[4] = 0x34.
                             if ((byte)(param.Value >> ((8 * (o)))) != rx[(tx[4] - o) + 2])
                             {
-                                Core.WriteErrorToFile(string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address), ErrorCode.EEPROM);
-                                throw new BootException(ErrorCode.EEPROM, string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address));
+                                Core.WriteErrorToFile(string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address), ErrorCode.CheckFailed);
+                                throw new BootException(ErrorCode.CheckFailed, string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address));
                             }
                         }
                         else
                         {
                             if ((byte)(param.Value >> ((8 * (o)))) != rx[o + 3])
                             {
-                                Core.WriteErrorToFile(string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address), ErrorCode.EEPROM);
-                                throw new BootException(ErrorCode.EEPROM, string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address));
+                                Core.WriteErrorToFile(string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address), ErrorCode.CheckFailed);
+                                throw new BootException(ErrorCode.CheckFailed, string.Format("EEPROM param verification failed! Address 0x{0:X2}", param.Address));
                             }
                         }
                     }
@@ -461,8 +460,8 @@ namespace Zalretec.Bootloader.Logic.STM32
             // A .hex path is refused unless IgnoreHardware is set.
             if (System.IO.Path.GetExtension(filePath).Contains("hex") && !this.IgnoreHardware)
             {
-                Core.WriteErrorToFile("Invalid arguments", ErrorCode.ARGUMENT);
-                throw new BootException(ErrorCode.ARGUMENT);
+                Core.WriteErrorToFile("Invalid arguments", ErrorCode.InvalidArguments);
+                throw new BootException(ErrorCode.InvalidArguments);
             }
 
             progress?.Report(new ProgressReport() { CurrentProgress = 0, TotalProgress = _MAX_PROGRESS, ProgressMessage = "Try to communicate with device..." });
@@ -476,8 +475,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // is fatal.
                 if (this._FirmwareDictionary.Count == 0)
                 {
-                    Core.WriteErrorToFile("The device doesn't reply and the bootloader file doesn't contain firmware data", ErrorCode.ARGUMENT);
-                    throw new BootException(ErrorCode.ARGUMENT, "The device doesn't reply and the bootloader file doesn't contain firmware data.");
+                    Core.WriteErrorToFile("The device doesn't reply and the bootloader file doesn't contain firmware data", ErrorCode.InvalidArguments);
+                    throw new BootException(ErrorCode.InvalidArguments, "The device doesn't reply and the bootloader file doesn't contain firmware data.");
                 }
 
                 // The device does not reply and bootloader file contains firmware data
@@ -489,8 +488,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 }
                 catch (Exception ex)
                 {
-                    Core.WriteErrorToFile($"(ProcID {ProcessorID}) ENTER BOOTMODE. InnerException: {ex.InnerException.Message}", ErrorCode.PORT);
-                    throw new BootException(ErrorCode.PORT, ex);
+                    Core.WriteErrorToFile($"(ProcID {ProcessorID}) ENTER BOOTMODE. InnerException: {ex.InnerException.Message}", ErrorCode.UnreachablePort);
+                    throw new BootException(ErrorCode.UnreachablePort, ex);
                 }
 
                 // IgnoreHardware skips the erase, the support firmware and the "RI" query. It only
@@ -529,8 +528,8 @@ namespace Zalretec.Bootloader.Logic.STM32
                 }
                 catch (Exception ex)
                 {
-                    Core.WriteErrorToFile($"(ProcID {ProcessorID}) REENTER BOOTMODE", ErrorCode.PORT);
-                    throw new BootException(ErrorCode.PORT, ex);
+                    Core.WriteErrorToFile($"(ProcID {ProcessorID}) REENTER BOOTMODE", ErrorCode.UnreachablePort);
+                    throw new BootException(ErrorCode.UnreachablePort, ex);
                 }
 
                 // Unprotect runs once per session. It already ran above unless the support
@@ -585,7 +584,7 @@ namespace Zalretec.Bootloader.Logic.STM32
             if (this._BootloaderInfo.EEprom.DataRecList.Count > 0 && !this.SuppressReset)
                 this.RestartApplication();
 
-            this.ReturnCode = ErrorCode.NONE;
+            this.ReturnCode = ErrorCode.OK;
         }
 
         /// <summary>
@@ -594,9 +593,9 @@ namespace Zalretec.Bootloader.Logic.STM32
         /// </summary>
         public async System.Threading.Tasks.Task GlobalErase()
         {
-            if (this._Commands.Contains(STM32BootCommandEnum.Erase))
+            if (this._Commands.Contains(STM32Cmds.ERASE))
                 await this.EraseSpecial(STM32EraseMode.GLOBAL);
-            else if (this._Commands.Contains(STM32BootCommandEnum.ExtendedErase))
+            else if (this._Commands.Contains(STM32Cmds.EXT_ERASE))
             {
                 if (this.ProcessorID == 0)
                     this.UpdateID();
@@ -604,7 +603,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // Unknown IDs are refused rather than sent a mass erase they may not support.
                 if (this.ProcessorID == 0x440 ||
                     this.ProcessorID == 0x448)
-                    await this.ExtendedEraseSpecial(STM32ExtendedEraseMode.ALL);
+                    await this.ExtendedEraseSpecial(STM32ExtendedEraseMode.GLOBAL);
                 else if (this.ProcessorID == 0x425)
                     await this.ExtendedMassErase_L010C6();
                 else if (this.ProcessorID == 0x417)

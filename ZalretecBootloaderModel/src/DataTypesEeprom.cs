@@ -15,17 +15,6 @@ namespace Zalretec.Bootloader.Model
         SI_16e = 7,
         UI_16e = 8,
         SI_32e = 9,
-        UI_32e = 10,
-        INT8 = SI_8,
-        UINT8 = UI_8,
-        INT16 = SI_16,
-        UINT16 = UI_16,
-        INT32 = SI_32,
-        UINT32 = UI_32,
-        STRING = STR_X,
-        INT16_SWAPPED = SI_16e,
-        UINT16_SWAPPED = UI_16e,
-        INT32_SWAPPED = SI_32e,
-        UINT32_SWAPPED = UI_32e
+        UI_32e = 10
     }
 }

@@ -20,13 +20,6 @@ namespace Zalretec.Bootloader.Model
         InvalidPort = -12,
         CheckFailed = -13,
         NothingDone = -14,
-        BootMode = -15,
-        NONE = OK,
-        ARGUMENT = InvalidArguments,
-        PORT = UnreachablePort,
-        COMMUNICATION = ComError,
-        VALUE_EEPROM = CommandRejected,
-        EEPROM = CheckFailed,
-        ENCRYPTION = CorruptedFile
+        BootMode = -15
     }
 }

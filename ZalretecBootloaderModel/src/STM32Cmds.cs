@@ -29,22 +29,6 @@ namespace Zalretec.Bootloader.Model
 
         RD_PROTECT = 0x82,
 
-        RD_UNPROTECT = 0x92,
-
-        ReadMemory = READ,
-
-        Go = GO,
-
-        WriteMemory = WRITE,
-
-        Erase = ERASE,
-
-        ExtendedErase = EXT_ERASE,
-
-        WriteUnprotect = WR_UNPROTECT,
-
-        ReadUnprotect = RD_UNPROTECT,
-
-        Protect = RD_PROTECT
+        RD_UNPROTECT = 0x92
     }
 }

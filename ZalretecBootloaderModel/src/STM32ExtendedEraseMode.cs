@@ -9,8 +9,6 @@ namespace Zalretec.Bootloader.Model
 
         BANK1 = 0xFFFE,
 
-        BANK2 = 0xFFFD,
-
-        ALL = GLOBAL
+        BANK2 = 0xFFFD
     }
 }
