@@ -18,7 +18,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task Init()
         {
-            byte[] ini = new byte[1] { 0x7F };
+            byte[] ini = new byte[1] { (byte)STM32Cmds.INIT };
             byte[] ack = new byte[1];
 
             try
@@ -66,7 +66,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // of the default 1 s.
                 await this.SerialRead(ack, 0, 1, 2000);
 
-                if (ack[0] != 0x79)
+                if (ack[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile($"(ProcID {ProcessorID}) Init() rejected. Response: 0x" + ack[0].ToString("X2"), ErrorCode.UnreachablePort);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Init() rejected. Response: 0x" + ack[0].ToString("X2"));
@@ -80,7 +80,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task Get()
         {
-            byte[] tx = new byte[] { 0x00, 0x00 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.GET, 0x00 };
             tx[1] = this.ComputeXORChecksum(tx, 0, 1);
             byte[] rx, tmp = new byte[1];
             int length;
@@ -91,7 +91,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: Get() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Get() rejected.");
@@ -126,7 +126,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task GetID()
         {
-            byte[] tx = new byte[] { 0x02, 0x00 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.GET_ID, 0x00 };
             tx[1] = this.ComputeXORChecksum(tx, 0, 1);
             byte[] rx;
 
@@ -137,7 +137,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 byte[] tmp = new byte[1];
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: GetID() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): GetID() rejected.");
@@ -146,7 +146,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // A second 0x79 right after the command ACK is tolerated and skipped before
                 // reading the length byte.
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] == 0x79)
+                if (tmp[0] == (byte)STM32Resps.ACK)
                     await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
                 int length = tmp[0] + 2;
@@ -171,7 +171,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task Read(uint address, byte[] buf, int offset, int length)
         {
-            byte[] tx = new byte[] { 0x11, 0, 0, 0, 0, 0, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.READ, 0, 0, 0, 0, 0, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090, PM0214, PM0215, 2.3.4, Read Memory. UM1634, section 5.3.3, Read memory
@@ -194,7 +194,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 // 2.3.4, B. He sends the Read Memory command (RM, PM) / 5.3.3/4 first step (UM)
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: Read() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Read() rejected.");
@@ -204,7 +204,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 2, 5);
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Address rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Address rejected.");
@@ -215,7 +215,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 // memory device sends acknowledge (ACK) byte in case number of bytes and checksum are correct (RM, PM)
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Size rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Size rejected.");
@@ -239,7 +239,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 throw new BootException(ErrorCode.ComError, "Command Go() not supported.");
             }
 
-            byte[] tx = new byte[] { 0x21, 0, 0, 0, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.GO, 0, 0, 0, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090 & PM0214 & PM0215, 2.3.5, Go (UM)
@@ -255,7 +255,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, 2);
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: Go() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Go() rejected.");
@@ -264,7 +264,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 2, 5);
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Address rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Address rejected.");
@@ -278,7 +278,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task Write(uint address, byte[] data, int offset, int length)
         {
-            byte[] tx = new byte[] { 0x31, 0, 0, 0, 0, 0, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.WRITE, 0, 0, 0, 0, 0, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090, PM0214, PM0215, 2.3.6, Write Memory. UM1634, section 5.3.4, Write memory
@@ -299,7 +299,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 // 2.3.6, B. He sends the Write Memory command (RM, PM) / 5.3.4/5 first step (UM)
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: Write() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Write() rejected.");
@@ -308,7 +308,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // 2.3.6, C. said tool sends address plus checksum (RM, PM) / 5.3.5/6 second & third step (UM)
                 this.SerialWrite(tx, 2, 5);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Address rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Address rejected.");
@@ -324,7 +324,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 // All data received acknowledge by sending ACK or NACK (if any error occurred) back to the host
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Data rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Data rejected.");
@@ -338,7 +338,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task Erase(uint pageNumber)
         {
-            byte[] tx = new byte[] { 0x43, 0, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.ERASE, 0, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090, PM0214, PM0215, 2.3.7, Erase Memory. UM1634, section 5.3.6, Erase memory
@@ -356,7 +356,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, 2);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: Erase() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Erase() rejected.");
@@ -366,7 +366,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 2, 3);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Page rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Page rejected.");
@@ -380,7 +380,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task EraseSpecial(STM32EraseMode mode)
         {
-            byte[] tx = new byte[] { 0x43, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.ERASE, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090, PM0214, PM0215, 2.3.7, Erase Memory. UM1634, section 5.3.6, Erase memory
@@ -395,7 +395,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, 2);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: EraseSpecial() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): EraseSpecial() rejected.");
@@ -405,7 +405,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 2, 2);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Special code rejected.");
@@ -419,7 +419,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task ExtendedErase(uint pageNumber)
         {
-            byte[] tx = new byte[] { 0x44, 0, 0, 0, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.EXT_ERASE, 0, 0, 0, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090, PM0214, PM0215, 2.3.8, Erase Memory. UM1634, section 5.3.7, Extended memory erase
@@ -440,7 +440,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, 2);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: ExtendedErase() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedErase() rejected.");
@@ -451,7 +451,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // The ACK arrives after the page is erased, hence the 3 s wait.
                 await this.SerialRead(tmp, 0, 1, 3000);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Page rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Page rejected.");
@@ -465,7 +465,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
         private async System.Threading.Tasks.Task ExtendedEraseSpecial(STM32ExtendedEraseMode mode)
         {
-            byte[] tx = new byte[] { 0x44, 0, 0, 0, 0 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.EXT_ERASE, 0, 0, 0, 0 };
             byte[] tmp = new byte[1];
 
             // RM0090, PM0214, PM0215, 2.3.8, Erase Memory. UM1634, section 5.3.7, Extended memory erase
@@ -483,7 +483,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, 2);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: ExtendedEraseSpecial() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedEraseSpecial() rejected.");
@@ -494,7 +494,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // A mass erase is acknowledged only when it finishes, hence 10 s.
                 await this.SerialRead(tmp, 0, 1, 10000);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Special code rejected.");
@@ -512,7 +512,7 @@ namespace Zalretec.Bootloader.Logic.STM32
             // 0x8000 / 0x80 - 1 = 255, so the frame is 2 + 256 * 2 + 1 = 515 bytes. It holds N-1 =
             // 255, then page numbers 0..255 as big-endian 16-bit words, then the XOR checksum.
             uint pageCount = ((0x8000 / 0x80) - 1);
-            byte[] tx0 = new byte[] { 0x44, 0 };
+            byte[] tx0 = new byte[] { (byte)STM32Cmds.EXT_ERASE, 0 };
             byte[] tmp = new byte[1];
             tx0[1] = this.ComputeXORChecksum(tx0, 0, 1);
 
@@ -536,7 +536,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx0, 0, 2);
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: ExtendedMassErase_L010C6() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedMassErase_L010C6() rejected.");
@@ -547,7 +547,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // The page list is acknowledged only after the erase completes, hence the 5 s
                 // wait.
                 await this.SerialRead(tmp, 0, 1, 5000);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Special code rejected.");
@@ -564,7 +564,7 @@ namespace Zalretec.Bootloader.Logic.STM32
             // 0x10000 / 0x80 - 1 = 511, so the frame is 2 + 512 * 2 + 1 = 1027 bytes listing pages
             // 0..511.
             uint pageCount = ((0x10000 / 0x80) - 1);
-            byte[] tx0 = new byte[] { 0x44, 0 };
+            byte[] tx0 = new byte[] { (byte)STM32Cmds.EXT_ERASE, 0 };
             byte[] tmp = new byte[1];
             tx0[1] = this.ComputeXORChecksum(tx0, 0, 1);
 
@@ -586,7 +586,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx0, 0, 2);
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: ExtendedMassErase_L051C8() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ExtendedMassErase_L051C8() rejected.");
@@ -595,7 +595,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx1, 0, tx1.Length);
 
                 await this.SerialRead(tmp, 0, 1, 5000);
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Special code rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Special code rejected.");
@@ -612,7 +612,7 @@ namespace Zalretec.Bootloader.Logic.STM32
         {
             // Command byte followed by its complement (0x73 ^ 0xFF = 0x8C). A second ACK follows
             // once the operation is done.
-            byte[] tx = new byte[2] { 0x73, 0x8C };
+            byte[] tx = new byte[2] { (byte)STM32Cmds.WR_UNPROTECT, 0x8C };
             byte[] tmp = new byte[1];
 
             try
@@ -620,7 +620,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, tx.Length);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: WriteUnprotect() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): WriteUnprotect() rejected.");
@@ -628,7 +628,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Write unprotect rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Write unprotect rejected.");
@@ -643,7 +643,7 @@ namespace Zalretec.Bootloader.Logic.STM32
         private async System.Threading.Tasks.Task ReadUnprotect()
         {
             // 0x92 ^ 0xFF = 0x6D, the command/complement pair.
-            byte[] tx = new byte[2] { 0x92, 0x6D };
+            byte[] tx = new byte[2] { (byte)STM32Cmds.RD_UNPROTECT, 0x6D };
             byte[] tmp = new byte[1];
 
             try
@@ -653,7 +653,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, tx.Length);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: ReadUnprotect() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): ReadUnprotect() rejected.");
@@ -662,7 +662,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 // Read-out unprotect erases flash before it answers, so the second ACK gets 10 s.
                 await this.SerialRead(tmp, 0, 1, 10000);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Write unprotect rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Write unprotect rejected.");
@@ -794,7 +794,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
             // The Protect command gets two ACKs: one for the command and one when protection has
             // been applied.
-            byte[] tx = new byte[] { 0x82, 0x00 };
+            byte[] tx = new byte[] { (byte)STM32Cmds.RD_PROTECT, 0x00 };
             byte[] tmp = new byte[1];
             tx[1] = this.ComputeXORChecksum(tx, 0, 1);
 
@@ -803,7 +803,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(tx, 0, tx.Length);
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Command rejected: Protect() rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Command Rejected (NACK): Protect() rejected.");
@@ -811,7 +811,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 await this.SerialRead(tmp, 0, 1, _COM_TIMEOUT_MS);
 
-                if (tmp[0] != 0x79)
+                if (tmp[0] != (byte)STM32Resps.ACK)
                 {
                     Core.WriteErrorToFile("Process rejected", ErrorCode.ComError);
                     throw new BootException(ErrorCode.ComError, "Process Rejected");

@@ -106,7 +106,7 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                     // The reply is 4 bytes with the ACK (0x06) in the last one. Unlike numeric
                     // records, a string chunk is not retried.
-                    if (rx[3] != 0x06)
+                    if (rx[3] != (byte)ZalretecProtocol.ACK)
                     {
                         Core.WriteErrorToFile("Missing ACK!", ErrorCode.CommandRejected);
                         throw new BootException(ErrorCode.CommandRejected, "Missing ACK!");
@@ -141,7 +141,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 this.SerialWrite(requestWrite, 0, requestWrite.Length);
                 this.SerialRead(rx, 0, rx.Length, _COM_TIMEOUT_MS).Wait();
 
-                if (rx[3] != 0x06)
+                if (rx[3] != (byte)ZalretecProtocol.ACK)
                 {
                     Core.WriteErrorToFile("Missing ACK!", ErrorCode.CommandRejected);
                     throw new BootException(ErrorCode.CommandRejected, "Missing ACK!");
@@ -250,20 +250,20 @@ namespace Zalretec.Bootloader.Logic.STM32
                     this.SerialWrite(tx, 0, tx.Length);
                     await this.SerialRead(rx, 0, rx.Length, _COM_TIMEOUT_MS);
 
-                    if (rx[3] == 0x06)
+                    if (rx[3] == (byte)ZalretecProtocol.ACK)
                         break;
                     else
                         System.Threading.Tasks.Task.Delay(500).Wait();
                 }
 
                 // 0x15 is reported as NACK. Any other non-ACK byte is reported with its value.
-                if (rx[3] == 0x15)
+                if (rx[3] == (byte)ZalretecProtocol.NACK)
                 {
                     Core.WriteErrorToFile("NACK during EEPROM programming", ErrorCode.CommandRejected);
                     throw new BootException(ErrorCode.CommandRejected, "NACK during EEPROM programming.");
                 }
 
-                if (rx[3] != 0x06)
+                if (rx[3] != (byte)ZalretecProtocol.ACK)
                 {
                     Core.WriteErrorToFile("Unknown communication error during EEPROM programming. ReturnCode from Device: 0x" + rx[3].ToString("X2"), ErrorCode.CommandRejected);
                     throw new BootException(ErrorCode.CommandRejected, "Unknown communication error during EEPROM programming. ReturnCode from Device: 0x" + rx[3].ToString("X2"));
@@ -560,7 +560,7 @@ namespace Zalretec.Bootloader.Logic.STM32
                 {
                     progress?.Report(new ProgressReport() { CurrentProgress = currentProgress, TotalProgress = _MAX_PROGRESS, ProgressMessage = "Boot..." });
                     currentProgress++;
-                    System.Threading.Tasks.Task.Delay(_MAX_PROGRESS).Wait();
+                    System.Threading.Tasks.Task.Delay(100).Wait();
                 }
             }
 

@@ -47,7 +47,7 @@ namespace Zalretec.Bootloader.UI.Tool
             if (args.Count() == 0)
             {
                 PrintHelp();
-                return -14;
+                return (int)ErrorCode.NothingDone;
             }
 
             foreach (string arg in args)
@@ -92,7 +92,7 @@ namespace Zalretec.Bootloader.UI.Tool
                     Console.WriteLine("Invalid parameter!");
                     PrintHelp();
                     // A path to a file that does not exist ends up here, not in the file dialog.
-                    return -6;
+                    return (int)ErrorCode.InvalidArguments;
                 }
             }
 
@@ -100,7 +100,7 @@ namespace Zalretec.Bootloader.UI.Tool
             if (!SerialPort.GetPortNames().Contains(Core.ComPort))
             {
                 Console.WriteLine(Resources.InvalidPortString);
-                return -5;
+                return (int)ErrorCode.UnreachablePort;
             }
 
             //we need a file to upload
@@ -116,7 +116,7 @@ namespace Zalretec.Bootloader.UI.Tool
                 else //no file -> return
                 {
                     // A cancelled dialog returns the same code as running with no arguments.
-                    return -14;
+                    return (int)ErrorCode.NothingDone;
                 }
             }        
 
