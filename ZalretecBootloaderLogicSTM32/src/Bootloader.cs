@@ -109,7 +109,7 @@ namespace Zalretec.Bootloader.Logic
             this.ProcessorID = processorID;
         }
 
-        protected void CheckCompability(bool ignoreHardware)
+        protected void CheckCompatibility(bool ignoreHardware)
         {
             ProcessorInfo processor = this._BootloaderInfo.System.ProcessorInformation;
             HWInfo hardware = this._BootloaderInfo.System.HardwareInformation;

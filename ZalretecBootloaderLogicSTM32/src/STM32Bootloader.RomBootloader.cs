@@ -41,7 +41,6 @@ namespace Zalretec.Bootloader.Logic.STM32
 
                 // Parity is switched to Even here and is not restored below. Callers that go back
                 // to the application protocol set Parity.None themselves.
-                var tmpParity = this._Port.Parity;
                 this._Port.Parity = Parity.Even;
 
                 this._Port.Open();
@@ -291,7 +290,7 @@ namespace Zalretec.Bootloader.Logic.STM32
             tx[7] = (byte)(length - 1);
             // Data checksum is the plain XOR of the N-1 byte and every data byte. For data 01 02
             // 03 04, N-1 = 0x03 and the data XOR is 0x04, so the checksum is 0x07.
-            tx[8] = (byte)~((byte)(this.ComputeXORChecksum(data, offset, length)) ^ tx[7]);
+            tx[8] = (byte)~(this.ComputeXORChecksum(data, offset, length) ^ tx[7]);
 
             try
             {
@@ -888,7 +887,7 @@ namespace Zalretec.Bootloader.Logic.STM32
         /// </summary>
         private byte ComputeSUMChecksum(byte[] data, int offset, int count)
         {
-            byte ret = (byte)0;
+            byte ret = 0;
             for (int i=offset; i < (count+offset); i++)
                 ret += data[i];
             return (byte)(~ret + 1);

@@ -40,17 +40,17 @@ namespace Zalretec.Bootloader.Logic.STM32
         {
             Open();
 
-            byte[] _tx = new byte[] { (byte)'R', (byte)'I', 0x0D };
+            byte[] tx = new byte[] { (byte)'R', (byte)'I', 0x0D };
             try
             {
-                SerialWrite(_tx, 0, _tx.Length);
+                SerialWrite(tx, 0, tx.Length);
 
-                byte[] _rx = new byte[24];
-                this.SerialRead(_rx, 0, _rx.Length, _COM_TIMEOUT_MS).Wait();
+                byte[] rx = new byte[24];
+                this.SerialRead(rx, 0, rx.Length, _COM_TIMEOUT_MS).Wait();
 
-                CheckChecksum(_rx);
+                CheckChecksum(rx);
 
-                ParseHWDesignation(_rx);
+                ParseHWDesignation(rx);
             }
             catch (Exception)
             {
@@ -379,13 +379,12 @@ namespace Zalretec.Bootloader.Logic.STM32
             Dictionary<uint, byte[]> combinedData = new Dictionary<uint, byte[]>();
             List<byte> data = new List<byte>();
             uint address = 0;
-            uint size = 0;
 
             foreach (var pair in firmware)
             {
                 // Only blocks lying entirely inside [_STM_FLASH_START_ADDRESS,
                 // _STM_FLASH_END_ADDRESS) are kept. Everything else is dropped silently.
-                if (_STM_FLASH_START_ADDRESS <= (uint)pair.Key && pair.Key + pair.Value.Length < _STM_FLASH_END_ADDRESS)
+                if (_STM_FLASH_START_ADDRESS <= pair.Key && pair.Key + pair.Value.Length < _STM_FLASH_END_ADDRESS)
                 {
                     // A block joins the current run only if it starts right where the run ends, in
                     // enumeration order. 0x08000000 with 0x100 bytes followed by 0x08000100
@@ -401,7 +400,6 @@ namespace Zalretec.Bootloader.Logic.STM32
                     }
 
                     data.AddRange(pair.Value);
-                    size += (uint)pair.Value.Length;
                 }
             }
             if (data.Count > 0)
@@ -516,7 +514,7 @@ namespace Zalretec.Bootloader.Logic.STM32
             }
 
             progress?.Report(new ProgressReport() { CurrentProgress = supportFwAlreadyRunning ? 5 : 25, TotalProgress = _MAX_PROGRESS, ProgressMessage = "Check compability..." });
-            this.CheckCompability(this.IgnoreHardware);
+            this.CheckCompatibility(this.IgnoreHardware);
 
             if (this._FirmwareDictionary.Count > 0)
             {
@@ -567,17 +565,12 @@ namespace Zalretec.Bootloader.Logic.STM32
             progress?.Report(new ProgressReport() { CurrentProgress = currentProgress, TotalProgress = _MAX_PROGRESS, ProgressMessage = "Write eeprom..." });
             // The remaining range is split between write and verify. At 88 each half gets 5:
             // writing covers 88..93 and verifying 93..98.
-            deltaProgress = (int)((_MAX_PROGRESS - 2 - currentProgress) / 2);
-            var t5 = System.Threading.Tasks.Task.Run(() => this.WriteEepromParam(progress, currentProgress, deltaProgress));
-
-            t5.Wait();
+            deltaProgress = (_MAX_PROGRESS - 2 - currentProgress) / 2;
+            System.Threading.Tasks.Task.Run(() => this.WriteEepromParam(progress, currentProgress, deltaProgress)).Wait();
             currentProgress += deltaProgress;
 
             progress?.Report(new ProgressReport() { CurrentProgress = currentProgress, TotalProgress = _MAX_PROGRESS, ProgressMessage = "Check eeprom..." });
-            var t6 = System.Threading.Tasks.Task.Run(() => this.VerifyEepromParam(progress, currentProgress, deltaProgress));
-
-            t6.Wait();
-            deltaProgress = _MAX_PROGRESS - 2;
+            System.Threading.Tasks.Task.Run(() => this.VerifyEepromParam(progress, currentProgress, deltaProgress)).Wait();
 
             // Restart only after EEPROM records were written, and only when resets are not
             // suppressed.
