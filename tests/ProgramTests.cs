@@ -16,10 +16,10 @@ using Zalretec.Windows.ProgressWindowProject;
 namespace Zalretec.Bootloader.Tests
 {
     /// <summary>
-    /// One test a job: Core.Program with Core's settings as KMBootTool sets them, on a file the
-    /// test writes, against the device stand-in.
+    /// One test for each use of KMBootTool: Core.Program with Core's settings as KMBootTool sets
+    /// them, on a file the test writes, against the device stand-in.
     /// </summary>
-    public class Jobs : IDisposable
+    public class ProgramTests : IDisposable
     {
         private static readonly byte[] Application = Enumerable.Range(0, 48).Select(i => (byte)(i * 7)).ToArray();
 
